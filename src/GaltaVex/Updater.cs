@@ -81,10 +81,10 @@ namespace GaltaVex
         public string RemoteConfigFile;
         public string Location;
         public string Target;
-        public string Options;
+        public string Options = "";
         public UpdateType Method;
 
-        public string RunningIndicator;
+        public string RunningIndicator = "";
         public RunIndicatorType RunningType;
         public Boolean KillProcesses;
 
@@ -180,7 +180,7 @@ namespace GaltaVex
                     System.Net.HttpWebRequest wr;
                     wr = (System.Net.HttpWebRequest)System.Net.HttpWebRequest.Create(RemoteConfigFile);
                     System.Net.HttpWebResponse wResp = (System.Net.HttpWebResponse)wr.GetResponse();
-                    RemoteVersion = (new StreamReader(wResp.GetResponseStream())).ReadToEnd();
+                    RemoteVersion = (new StreamReader(wResp.GetResponseStream())).ReadToEnd().Trim();
 
                 }
                 catch (Exception E)
@@ -322,6 +322,22 @@ namespace GaltaVex
                         {
                             RemoteConfigFile = Val;
                         }
+                        if (Segments[0] == "options")
+                        {
+                            Options = Val;
+                        }
+                        if (Segments[0] == "running")
+                        {
+                            RunningIndicator = Val;
+                        }
+                        if (Segments[0] == "runningtype")
+                        {
+                            RunningType = (Val.ToLower() == "service") ? RunIndicatorType.service : RunIndicatorType.application;
+                        }
+                        if (Segments[0] == "kill")
+                        {
+                            KillProcesses = (Val.ToLower() == "true");
+                        }
                     }
                     Line = sr.ReadLine();
                 }
@@ -339,43 +355,106 @@ namespace GaltaVex
         }
         public Boolean CheckRunning()
         {
-            return false;
+            if (RunningType == RunIndicatorType.service)
+            {
+                try
+                {
+                    return new System.ServiceProcess.ServiceController(RunningIndicator).Status == System.ServiceProcess.ServiceControllerStatus.Running;
+                }
+                catch
+                {
+                    return false;
+                }
+            }
+            return System.Diagnostics.Process.GetProcessesByName(RunningIndicator).Length > 0;
         }
         public Boolean TerminateRunning()
         {
-            return false;
+            try
+            {
+                if (RunningType == RunIndicatorType.service)
+                {
+                    System.ServiceProcess.ServiceController Service = new System.ServiceProcess.ServiceController(RunningIndicator);
+                    Service.Stop();
+                    Service.WaitForStatus(System.ServiceProcess.ServiceControllerStatus.Stopped);
+                }
+                else
+                {
+                    foreach (System.Diagnostics.Process P in System.Diagnostics.Process.GetProcessesByName(RunningIndicator))
+                    {
+                        P.Kill();
+                        P.WaitForExit();
+                    }
+                }
+            }
+            catch (Exception E)
+            {
+                Logger.Log("   " + E.Message);
+                return false;
+            }
+            return true;
         }
-        public void CopyFolder() { }
+        public Boolean CopyFolder()
+        {
+            Logger.Log("Copying folder " + Location + " to " + Target);
+            try
+            {
+                CopyDirectory(Location, Target);
+            }
+            catch (Exception E)
+            {
+                Logger.Log("Folder Copy Failed: " + E.Message);
+                return false;
+            }
+            return true;
+        }
+        private static void CopyDirectory(string Source, string Destination)
+        {
+            Directory.CreateDirectory(Destination);
+            foreach (string F in Directory.GetFiles(Source))
+                File.Copy(F, Destination + "\\" + Path.GetFileName(F), true);
+            foreach (string D in Directory.GetDirectories(Source))
+                CopyDirectory(D, Destination + "\\" + Path.GetFileName(D));
+        }
 
 
         private string CopyTempFile()
         {
             string TempFile = Path.GetTempFileName();
-            if (IsRemote(Location))
+            try
             {
-                Logger.Log("Downloading File to Temporary Location...");
-                System.Net.HttpWebRequest wr;
-                wr = (System.Net.HttpWebRequest)System.Net.HttpWebRequest.Create(Location);
-                System.Net.HttpWebResponse wResp = (System.Net.HttpWebResponse)wr.GetResponse();
-                Stream sr = wResp.GetResponseStream();
-                Stream target = File.Create(TempFile);
-
-                int bufferSize = 1024;
-                byte[] buffer = new byte[bufferSize];
-                int read = sr.Read(buffer, 0, bufferSize);
-
-                while (read != 0)
+                if (IsRemote(Location))
                 {
-                    target.Write(buffer, 0, read);
-                    read = sr.Read(buffer, 0, bufferSize);
+                    Logger.Log("Downloading File to Temporary Location...");
+                    System.Net.HttpWebRequest wr;
+                    wr = (System.Net.HttpWebRequest)System.Net.HttpWebRequest.Create(Location);
+                    System.Net.HttpWebResponse wResp = (System.Net.HttpWebResponse)wr.GetResponse();
+                    Stream sr = wResp.GetResponseStream();
+                    Stream target = File.Create(TempFile);
+
+                    int bufferSize = 1024;
+                    byte[] buffer = new byte[bufferSize];
+                    int read = sr.Read(buffer, 0, bufferSize);
+
+                    while (read != 0)
+                    {
+                        target.Write(buffer, 0, read);
+                        read = sr.Read(buffer, 0, bufferSize);
+                    }
+                    target.Close();
+                    sr.Close();
                 }
-                target.Close();
-                sr.Close();
+                else
+                {
+                    Logger.Log("Copying File to Temporary Location...");
+                    File.Copy(Location, TempFile, true);
+                }
             }
-            else
+            catch (Exception E)
             {
-                Logger.Log("Copying File to Temporary Location...");
-                File.Copy(Location, TempFile, true);
+                Logger.Log("Unable to fetch " + Location + ": " + E.Message);
+                File.Delete(TempFile);
+                return "";
             }
             return TempFile;
         }
@@ -485,9 +564,11 @@ namespace GaltaVex
             catch (Exception e)
             {
                 Logger.Log("Failed to extract ZIP archive: " + e.Message);
-                Directory.Delete(Target, true);
+                if (Directory.Exists(Target))
+                    Directory.Delete(Target, true);
                 Thread.Sleep(1000);
-                Directory.Move(Target + "_backup", Target);
+                if (Directory.Exists(Target + "_backup"))
+                    Directory.Move(Target + "_backup", Target);
                 return false;
             }
 
@@ -503,19 +584,19 @@ namespace GaltaVex
             }
             return true;
         }
-        public void SilentInstallMSI()
+        public Boolean SilentInstallMSI()
         {
             string TempFile = CopyTempFile();
             if (TempFile == "")
             {
                 Logger.Log("File Download/Copy Failed.");
-                return;
+                return false;
             }
             if (!CheckSignature(TempFile))
             {
                 Logger.Log("Invalid File Signature");
                 File.Delete(TempFile);
-                return;
+                return false;
             }
             string ConfigFile = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + "\\Ixvolix";
             if (!Directory.Exists(ConfigFile))
@@ -530,8 +611,30 @@ namespace GaltaVex
             Logger.Log("Transferring file to " + ConfigFile);
             File.Move(TempFile, ConfigFile);
 
+            System.Diagnostics.ProcessStartInfo oInfo = new System.Diagnostics.ProcessStartInfo();
+            oInfo.Arguments = "/i \"" + ConfigFile + "\" /qn";
+            if (Options != "")
+                oInfo.Arguments = oInfo.Arguments + " " + Options;
+            oInfo.CreateNoWindow = true;
+            oInfo.WindowStyle = System.Diagnostics.ProcessWindowStyle.Hidden;
+            oInfo.FileName = "msiexec";
+            oInfo.UseShellExecute = false;
+
+            Logger.Log("Running Installer - " + oInfo.FileName + " " + oInfo.Arguments);
+            try
+            {
+                System.Diagnostics.Process.Start(oInfo).WaitForExit();
+            }
+            catch (Exception E)
+            {
+                Logger.Log("Exception Running Installer : " + E.Message);
+                return false;
+            }
+
+            Logger.Log("Installation Complete");
             Logger.Log("Disposing of update content");
             File.Delete(ConfigFile);
+            return true;
         }
         public Boolean SilentInstallNSIS()
         {
@@ -608,6 +711,11 @@ namespace GaltaVex
                     }
 
                 }
+                else
+                {
+                    Logger.Log("Exception Running Installer : " + E1.Message);
+                    return false;
+                }
             }
             catch (Exception E)
             {
@@ -628,9 +736,9 @@ namespace GaltaVex
             Boolean OK = false;
             switch (Method)
             {
-                case UpdateType.foldercopy: CopyFolder(); break;
+                case UpdateType.foldercopy: OK = CopyFolder(); break;
                 case UpdateType.unzip: OK = UnzipFolder(); break;
-                case UpdateType.msiinstaller: SilentInstallMSI(); break;
+                case UpdateType.msiinstaller: OK = SilentInstallMSI(); break;
                 case UpdateType.nsisinstaller: OK = SilentInstallNSIS(); break;
             }
 
@@ -679,7 +787,7 @@ namespace GaltaVex
 
             public int CompareTo(CodePiece P)
             {
-                return 0;
+                return Compare(this, P);
             }
 
             public void Parse(string S)

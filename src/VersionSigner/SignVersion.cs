@@ -117,7 +117,7 @@ namespace VersionSigner
                 if (U.App == UpdateList.SelectedItem.ToString())
                 {
                     string TempFile = U.GetFile();
-                    if (TempFile == null)
+                    if (TempFile == "")
                     {
                         MessageBox.Show("Unable to download file!");
                         return;
