@@ -30,7 +30,7 @@ namespace Tests
         public void Dispose()
         {
             if (Directory.Exists(Updates))
-                foreach (string F in Directory.GetFiles(Updates, "t_*"))
+                foreach (string F in Directory.GetFiles(Updates, "t_*", SearchOption.AllDirectories))
                     File.Delete(F);
             File.Delete(Path.Combine(Updates, "key.public"));
             if (Directory.Exists(Keys))

@@ -68,7 +68,7 @@ namespace Tests
         [Fact]
         public void MsiIsHandedToMsiexecSilently()
         {
-            string Stubs = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", "stubs"));
+            string Stubs = Path.GetFullPath(Path.Combine(Path.GetDirectoryName(typeof(TestBase).Assembly.Location), "..", "..", "..", "..", "stubs"));
             Environment.SetEnvironmentVariable("PATH", Stubs + ":" + Environment.GetEnvironmentVariable("PATH"));
             File.WriteAllText(Path.Combine(Work, "t_msi.msi"), "msi");
             File.WriteAllText(Path.Combine(Work, "t_msi.version"), "1.5");

@@ -341,6 +341,7 @@ namespace GaltaVex
                     }
                     Line = sr.ReadLine();
                 }
+                sr.Close();
 
 
 
@@ -608,6 +609,8 @@ namespace GaltaVex
             if (!Directory.Exists(ConfigFile))
                 Directory.CreateDirectory(ConfigFile);
             ConfigFile = ConfigFile + "\\" + App + " + " + RemoteVersion + ".msi";
+            if (File.Exists(ConfigFile))
+                File.Delete(ConfigFile);
             Logger.Log("Transferring file to " + ConfigFile);
             File.Move(TempFile, ConfigFile);
 
