@@ -11,10 +11,7 @@ namespace GaltaVex
         static void Main()
         {
             new Logger();
-            string ConfigFile = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + "\\Ixvolix";
-            if (!Directory.Exists(ConfigFile))
-                Directory.CreateDirectory(ConfigFile);
-            ConfigFile = ConfigFile + "\\Updates";
+            string ConfigFile = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + "\\Ixvolix\\Updates";
             if (!Directory.Exists(ConfigFile))
                 Directory.CreateDirectory(ConfigFile);
 
