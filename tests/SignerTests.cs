@@ -1,5 +1,6 @@
 using System.IO;
 using System.Linq;
+using System.Security.Cryptography;
 using System.Windows.Forms;
 using Xunit;
 
@@ -14,8 +15,11 @@ namespace Tests
             Config("t_sig", "type: zip\nlocation: " + Zip + "\ntarget: " + Work + "/t_sig\n");
             Config("t_nozip", "type: zip\nlocation: " + Zip + "\n");
 
-            Form Window = OpenSigner("t_sig");
+            Form Window = OpenSigner(null);
             ComboBox List = (ComboBox)Window.Controls["UpdateList"];
+            Sign(Window, "1.1");
+            Assert.Empty(Messages);
+            List.SelectedItem = "t_sig";
             Assert.Contains("t_sig", List.Items.Cast<object>());
             Assert.DoesNotContain("t_nozip", List.Items.Cast<object>());
             Assert.Equal("1.0", Window.Controls["VersionNo"].Text);
@@ -26,9 +30,14 @@ namespace Tests
             Assert.Equal(File.ReadAllText(Path.Combine(Keys, "t_sig.signature")), File.ReadAllText(Path.Combine(Work, "t_sig.signature")));
             Assert.Equal("1.1", File.ReadAllText(Path.Combine(Work, "t_sig.version")).Trim());
 
+            File.WriteAllText(Path.Combine(Updates, "key.public"), new RSACryptoServiceProvider().ToXmlString(false));
+            Sign(Window, "1.2");
+            Assert.Equal("The signature file did not validate. Please try again.", Messages[1]);
+            Assert.Equal("1.1", File.ReadAllText(Path.Combine(Work, "t_sig.version")).Trim());
+
             File.Delete(Zip);
             Sign(Window, "1.2");
-            Assert.Equal("Unable to download file!", Messages[1]);
+            Assert.Equal("Unable to download file!", Messages[2]);
 
             ((Button)Window.Controls["button2"]).PerformClick();
             Assert.True(Window.IsDisposed);

@@ -23,6 +23,7 @@ namespace Tests
             Form Window = OpenSigner("t_zip");
             Sign(Window, "1.1");
             Window.Close();
+            File.AppendAllText(Path.Combine(Work, "t_zip.signature"), "\r\n");
 
             Assert.Contains("Checking t_zip:  vs 1.1", RunUpdater());
             Assert.Equal("new", File.ReadAllText(Path.Combine(Target, "readme.txt")));
@@ -56,10 +57,13 @@ namespace Tests
         {
             string Installer = Path.Combine(Work, "t_nsis.exe");
             File.WriteAllText(Installer, "#!/bin/sh\necho \"$@\" > " + Work + "/args\n");
-            Process.Start("chmod", "+x " + Installer).WaitForExit();
             File.WriteAllText(Path.Combine(Work, "t_nsis.version"), "2.0");
             Config("t_nsis", "type: nsis\nlocation: " + Installer + "\noptions: /D=here\n");
 
+            Assert.Contains("Exception Running Installer", RunUpdater());
+            Assert.Null(Recorded("t_nsis"));
+
+            Process.Start("chmod", "+x " + Installer).WaitForExit();
             RunUpdater();
             Assert.Equal("/S /D=here\n", File.ReadAllText(Path.Combine(Work, "args")));
             Assert.Equal("2.0\n", Recorded("t_nsis"));

@@ -129,6 +129,7 @@ namespace GaltaVex
             {
                 TextReader tr = File.OpenText(PublicKeyFile);
                 string PublicKey = tr.ReadToEnd();
+                tr.Close();
 
                 System.Security.Cryptography.RSACryptoServiceProvider rsa = new System.Security.Cryptography.RSACryptoServiceProvider();
                 rsa.FromXmlString(PublicKey);
@@ -161,7 +162,7 @@ namespace GaltaVex
         }
         public static int GetHexVal(char hex)
         {
-            return (int)hex - (hex < ':' ? 48 : 55);
+            return (int)hex - (hex < ':' ? 48 : (hex < 'a' ? 55 : 87));
         }
         public Boolean ValidateSignature(string filename, string Signature)
         {
@@ -181,6 +182,7 @@ namespace GaltaVex
                     wr = (System.Net.HttpWebRequest)System.Net.HttpWebRequest.Create(RemoteConfigFile);
                     System.Net.HttpWebResponse wResp = (System.Net.HttpWebResponse)wr.GetResponse();
                     RemoteVersion = (new StreamReader(wResp.GetResponseStream())).ReadToEnd().Trim();
+                    wResp.Close();
 
                 }
                 catch (Exception E)
@@ -429,21 +431,22 @@ namespace GaltaVex
                     Logger.Log("Downloading File to Temporary Location...");
                     System.Net.HttpWebRequest wr;
                     wr = (System.Net.HttpWebRequest)System.Net.HttpWebRequest.Create(Location);
-                    System.Net.HttpWebResponse wResp = (System.Net.HttpWebResponse)wr.GetResponse();
-                    Stream sr = wResp.GetResponseStream();
-                    Stream target = File.Create(TempFile);
-
-                    int bufferSize = 1024;
-                    byte[] buffer = new byte[bufferSize];
-                    int read = sr.Read(buffer, 0, bufferSize);
-
-                    while (read != 0)
+                    using (System.Net.HttpWebResponse wResp = (System.Net.HttpWebResponse)wr.GetResponse())
+                    using (Stream sr = wResp.GetResponseStream())
+                    using (Stream target = File.Create(TempFile))
                     {
-                        target.Write(buffer, 0, read);
-                        read = sr.Read(buffer, 0, bufferSize);
+                        int bufferSize = 1024;
+                        byte[] buffer = new byte[bufferSize];
+                        int read = sr.Read(buffer, 0, bufferSize);
+
+                        while (read != 0)
+                        {
+                            target.Write(buffer, 0, read);
+                            read = sr.Read(buffer, 0, bufferSize);
+                        }
+                        target.Close();
+                        sr.Close();
                     }
-                    target.Close();
-                    sr.Close();
                 }
                 else
                 {
@@ -470,21 +473,22 @@ namespace GaltaVex
                     Logger.Log("Downloading File to Temporary Location...");
                     System.Net.HttpWebRequest wr;
                     wr = (System.Net.HttpWebRequest)System.Net.HttpWebRequest.Create(Location);
-                    System.Net.HttpWebResponse wResp = (System.Net.HttpWebResponse)wr.GetResponse();
-                    Stream sr = wResp.GetResponseStream();
-                    Stream target = File.Create(TempFile);
-
-                    int bufferSize = 1024;
-                    byte[] buffer = new byte[bufferSize];
-                    int read = sr.Read(buffer, 0, bufferSize);
-
-                    while (read != 0)
+                    using (System.Net.HttpWebResponse wResp = (System.Net.HttpWebResponse)wr.GetResponse())
+                    using (Stream sr = wResp.GetResponseStream())
+                    using (Stream target = File.Create(TempFile))
                     {
-                        target.Write(buffer, 0, read);
-                        read = sr.Read(buffer, 0, bufferSize);
+                        int bufferSize = 1024;
+                        byte[] buffer = new byte[bufferSize];
+                        int read = sr.Read(buffer, 0, bufferSize);
+
+                        while (read != 0)
+                        {
+                            target.Write(buffer, 0, read);
+                            read = sr.Read(buffer, 0, bufferSize);
+                        }
+                        target.Close();
+                        sr.Close();
                     }
-                    target.Close();
-                    sr.Close();
                 }
                 else
                 {
@@ -496,7 +500,7 @@ namespace GaltaVex
             { return ""; }
             
             TextReader tr = File.OpenText(TempFile);
-            string signature = tr.ReadToEnd();
+            string signature = tr.ReadToEnd().Trim();
             tr.Close();
             File.Delete(TempFile);
             return signature;

@@ -95,7 +95,7 @@ namespace VersionSigner
             string private_key_path = FolderLoc + "\\Updater.private";
 
             string privateKey = null;
-            privateKey = File.OpenText(private_key_path).ReadToEnd();
+            privateKey = File.ReadAllText(private_key_path);
 
             // set public and private key in provider
             RSACryptoServiceProvider csp = new RSACryptoServiceProvider();
@@ -111,6 +111,8 @@ namespace VersionSigner
 
         private void button1_Click(object sender, EventArgs e)
         {
+            if (UpdateList.SelectedItem == null)
+                return;
             GenerateSignatureKeys();
             foreach (Updater U in Updates)
             {
@@ -156,6 +158,8 @@ namespace VersionSigner
                     else
                     {
                         MessageBox.Show("The signature file did not validate. Please try again.");
+                        File.Delete(TempFile);
+                        return;
                     }
 
                     File.Delete(TempFile);
