@@ -23,10 +23,8 @@ namespace VersionSigner
 
         private void GenerateSignatureKeys()
         {
-            string SelApp = UpdateList.SelectedItem.ToString();
-
-            StreamWriter sw = null;
-            StreamWriter sr = null;
+            StreamWriter public_writer = null;
+            StreamWriter private_writer = null;
             string publicKey = "";
             string privateKey = "";
 
@@ -49,12 +47,12 @@ namespace VersionSigner
 
                 RSACryptoServiceProvider csp = new RSACryptoServiceProvider(new CspParameters() { ProviderType = 1, Flags = CspProviderFlags.UseArchivableKey, KeyNumber = (int)KeyNumber.Exchange });
                 publicKey = csp.ToXmlString(false);
-                sw = File.CreateText(public_key_path);
-                sw.Write(publicKey);
+                public_writer = File.CreateText(public_key_path);
+                public_writer.Write(publicKey);
 
                 privateKey = csp.ToXmlString(true);
-                sr = File.CreateText(private_key_path);
-                sr.Write(privateKey);
+                private_writer = File.CreateText(private_key_path);
+                private_writer.Write(privateKey);
 
             }
             catch (Exception E)
@@ -65,8 +63,8 @@ namespace VersionSigner
             finally
             {
                 // Tidy-up if we have failed before any File streams were closed
-                if (sw != null) sw.Close();
-                if (sr != null) sr.Close();
+                if (public_writer != null) public_writer.Close();
+                if (private_writer != null) private_writer.Close();
             }
 
             File.Copy(public_key_path, System.Environment.GetFolderPath(System.Environment.SpecialFolder.CommonApplicationData) + "\\Ixvolix\\Updates\\key.public");
@@ -91,11 +89,9 @@ namespace VersionSigner
                 Directory.CreateDirectory(FolderLoc);
             }
 
-            string public_key_path = FolderLoc + "\\Updater.public";
             string private_key_path = FolderLoc + "\\Updater.private";
 
-            string privateKey = null;
-            privateKey = File.ReadAllText(private_key_path);
+            string privateKey = File.ReadAllText(private_key_path);
 
             // set public and private key in provider
             RSACryptoServiceProvider csp = new RSACryptoServiceProvider();
@@ -146,10 +142,10 @@ namespace VersionSigner
                     sig_writer.Flush();
                     sig_writer.Close();
 
-                    StreamWriter version_writer = File.CreateText(Path.ChangeExtension(U.Location, ".signature"));
-                    version_writer.Write(Signature);
-                    version_writer.Flush();
-                    version_writer.Close();
+                    StreamWriter package_sig_writer = File.CreateText(Path.ChangeExtension(U.Location, ".signature"));
+                    package_sig_writer.Write(Signature);
+                    package_sig_writer.Flush();
+                    package_sig_writer.Close();
 
                     if (U.ValidateSignature(TempFile, Signature))
                     {
