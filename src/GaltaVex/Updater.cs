@@ -162,7 +162,7 @@ namespace GaltaVex
         }
         public static int GetHexVal(char hex)
         {
-            return (int)hex - (hex < ':' ? 48 : (hex < 'a' ? 55 : 87));
+            return hex - (hex < ':' ? 48 : (hex < 'a' ? 55 : 87));
         }
         public Boolean ValidateSignature(string filename, string Signature)
         {
@@ -297,8 +297,6 @@ namespace GaltaVex
                                 Method = UpdateType.nsisinstaller;
                             else if (Segments[1] == "folder")
                                 Method = UpdateType.foldercopy;
-                            else
-                            { }
 
 
                         }
@@ -464,15 +462,15 @@ namespace GaltaVex
         }
         private string GetSignature()
         { string TempFile = Path.GetTempFileName();
-            string Location = Path.ChangeExtension(RemoteConfigFile, ".signature");
+            string SignatureLocation = Path.ChangeExtension(RemoteConfigFile, ".signature");
 
             try
             {
-                if (IsRemote(Location))
+                if (IsRemote(SignatureLocation))
                 {
                     Logger.Log("Downloading File to Temporary Location...");
                     System.Net.HttpWebRequest wr;
-                    wr = (System.Net.HttpWebRequest)System.Net.HttpWebRequest.Create(Location);
+                    wr = (System.Net.HttpWebRequest)System.Net.HttpWebRequest.Create(SignatureLocation);
                     using (System.Net.HttpWebResponse wResp = (System.Net.HttpWebResponse)wr.GetResponse())
                     using (Stream sr = wResp.GetResponseStream())
                     using (Stream target = File.Create(TempFile))
@@ -493,7 +491,7 @@ namespace GaltaVex
                 else
                 {
                     Logger.Log("Copying File to Temporary Location...");
-                    File.Copy(Location, TempFile, true);
+                    File.Copy(SignatureLocation, TempFile, true);
                 }
             }
             catch
@@ -851,9 +849,9 @@ namespace GaltaVex
                 {
                     if (B.Style == PieceStyle.alpha || B.Style == PieceStyle.both)
                     {
-                        int MM = A.Alpha.CompareTo(B.Alpha);
-                        if (MM != 0)
-                            return MM;
+                        int AlphaOrder = A.Alpha.CompareTo(B.Alpha);
+                        if (AlphaOrder != 0)
+                            return AlphaOrder;
                     }
                     else
                     {
